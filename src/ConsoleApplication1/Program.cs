@@ -34,7 +34,7 @@ namespace ConsoleApplication1
 
             uint ret = 0;
             int device = 0;
-            ret = ETConnectServer("192.168.23.39");
+            ret = ETConnectServer(args.Length > 0 ? args[0] : "192.168.23.39");
             if (ret != 0)
                 Console.WriteLine("ETConnectServer Errror:" + ret.ToString("X"));
             ret = ETEnum(null, ref device);
