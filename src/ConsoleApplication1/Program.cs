@@ -91,7 +91,7 @@ namespace ConsoleApplication1
             else
                 Console.WriteLine("Verify Success!");
             byte[] fileid = { (byte)'0', (byte)'0', (byte)'0', (byte)'1' };
-            byte[] pInBuffer = { (byte)0x08 };
+            byte[] pInBuffer = { 0x08 };
             byte[] pOutBuffer = new byte[128];
             int dwBytesReturned = 0;
 
